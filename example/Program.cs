@@ -1,6 +1,7 @@
 // The game's part: starts the game stand-in with the plug-in, as BepInEx loads it, then feeds it a player's actions
 // from standard input, one a line, and runs a frame after each.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -39,7 +40,7 @@ public static class Actions
         Player player = Player.m_localPlayer;
         ItemDrop.ItemData ring = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == Ring);
         string rest = line.Trim().Substring(words[0].Length).Trim();
-        int seconds = 0;
+        float seconds = 0f;
 
         if (words[0].StartsWith("/")) Game.Console.TryRunCommand(line.Trim().Substring(1));
         else if (words[0] == "equip" && ring != null) player.EquipItem(ring);
@@ -51,9 +52,9 @@ public static class Actions
         else if (words[0] == "menu") Console.WriteLine((Menu.Visible = !Menu.Visible) ? "The menu is open." : "The menu is closed.");
         else if (words[0] == "attack") player.StartAttack(null, false);
         else if (words[0] == "spawn" && words.Length > 2 && Game.Prefabs.ContainsKey(words[1]) && Game.Prefabs[words[1]].GetComponent<MonsterAI>()
-            && float.TryParse(words[2], out float metres))
+            && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float metres))
             Game.Spawn(words[1], metres, words.Length > 3 && words[3] == "asleep");
-        else if (words[0] == "wait" && words.Length > 1 && int.TryParse(words[1], out seconds)) { }
+        else if (words[0] == "wait" && words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) { }
         else if (words[0] == "body" && words.Length > 1 && int.TryParse(words[1], out int body)) player.GetComponent<VisEquipment>().SetModel(body);
         else if (words[0] == "die") player.Damage(new HitData { m_damage = player.m_health });
         else if (words[0] == "respawn") Game.SpawnPlayer();
@@ -64,7 +65,7 @@ public static class Actions
             return;
         }
 
-        for (int frame = 0; frame < Math.Max(1, seconds * 50); frame++) Engine.Frame();
+        for (int frame = 0; frame < Math.Max(1, Mathf.RoundToInt(seconds * 50f)); frame++) Engine.Frame();
         ZInput.Held.Clear();
     }
 
