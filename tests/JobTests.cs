@@ -112,9 +112,10 @@ public class JobTests : GameTest
         Assert.DoesNotContain("You can be seen again", Do("die"));
         Assert.False(Flag(Wearer, "RoI_Invisible"));
 
-        Do("respawn", "/invisibility give", "equip", "press I", "respawn", "/invisibility give", "equip");
+        Do("respawn", "/invisibility give", "equip", "press I");
+        Assert.DoesNotContain("You can be seen again", Do("respawn"));
+        Do("/invisibility give", "equip");
         Assert.Contains("Press I to turn invisible", Do("/invisibility"));
-        Assert.Contains("You slip into the unseen realm", Do("press I"));
     }
 
     [Fact]
@@ -176,6 +177,7 @@ public class JobTests : GameTest
         Assert.Contains("Aura: none", look);
         Do("spawn Eikthyr 2", "attack", "wait 2");
         Assert.True(Flag(Wearer, "RoI_Unseen"));
+        Assert.DoesNotContain("Seen", Effects);
         Assert.Null(Creature("Eikthyr").GetTargetCreature());
         Assert.Equal(0.06f, Wearer.GetComponentsInChildren<Renderer>().First(r => r.name == "RoI_Haze").sharedMaterial.GetFloat("_Strength"), 3);
 

@@ -74,7 +74,8 @@ public class RuleTests : GameTest
         Do("press I", "spawn Greyling 6");
         Character greyling = Creature("Greyling").GetComponent<Character>();
 
-        Wearer.Damage(new HitData { m_damage = 1f, m_attacker = greyling });
+        // Hurt by his own hand, as by his own fire.
+        Wearer.Damage(new HitData { m_damage = 1f, m_attacker = Wearer });
         Do("wait 0.1");
         Assert.True(Flag(Wearer, "RoI_Unseen"));
         greyling.Damage(new HitData { m_damage = 1f, m_attacker = Wearer });

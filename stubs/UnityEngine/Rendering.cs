@@ -161,9 +161,7 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => _floats[property] = value;
         public float GetFloat(string property) => _floats.TryGetValue(property, out float value) ? value : 0f;
         public void SetColor(string property, Color value) => _colors[property] = value;
-        public Color GetColor(string property) => _colors.TryGetValue(property, out Color value) ? value : default;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -190,8 +188,6 @@ namespace UnityEngine
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
             _pixels = (Color32[])pixels.Clone();
         }
-
-        public Color32[] GetPixels32() => isReadable ? (Color32[])_pixels.Clone() : throw new InvalidOperationException("Texture '" + name + "' is not readable.");
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

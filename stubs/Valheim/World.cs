@@ -86,7 +86,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -131,7 +130,7 @@ public class Terminal : MonoBehaviour
         string[] args = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
         if (s_commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand command))
-            command.Action(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+            command.Action(new ConsoleEventArgs { Args = args, Context = this });
         else
             AddString("Unknown command: " + args[0]);
     }
