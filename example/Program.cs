@@ -48,7 +48,12 @@ public static class Actions
         else if ((words[0] == "equip" || words[0] == "unequip" || words[0] == "drop") && ring == null) Console.WriteLine("You carry no Ring of Invisibility.");
         else if (words[0] == "drop") player.DropItem(player.GetInventory(), ring, 1);
         else if (words[0] == "press" && KeyboardShortcut.TryParse(rest, out KeyboardShortcut key))
+        {
+            // Held for one frame, then let go in the frame after, so the next press counts again.
             ZInput.Held.UnionWith(key.Modifiers.Append(key.MainKey));
+            Engine.Frame();
+            ZInput.Held.Clear();
+        }
         else if (words[0] == "menu") Console.WriteLine((Menu.Visible = !Menu.Visible) ? "The menu is open." : "The menu is closed.");
         else if (words[0] == "attack") player.StartAttack(null, false);
         else if (words[0] == "spawn" && words.Length > 2 && Game.Prefabs.ContainsKey(words[1]) && Game.Prefabs[words[1]].GetComponent<MonsterAI>()
@@ -66,7 +71,6 @@ public static class Actions
         }
 
         for (int frame = 0; frame < Math.Max(1, Mathf.RoundToInt(seconds * 50f)); frame++) Engine.Frame();
-        ZInput.Held.Clear();
     }
 
     /// What a player would see.

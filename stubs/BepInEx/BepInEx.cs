@@ -52,8 +52,8 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        /// Finds the [BepInPlugin] classes in the DLL and adds each to a GameObject of its own. Each call loads a
-        /// fresh copy of the DLL, as a new start of the game does.
+        // Finds the [BepInPlugin] classes in the DLL and adds each to a GameObject of its own. Each call loads a
+        // fresh copy of the DLL, as a new start of the game does.
         public static List<BaseUnityPlugin> LoadPlugins(string path)
         {
             // Harmony finds a patch method by its module's id, so each copy is given an id of its own.

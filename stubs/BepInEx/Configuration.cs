@@ -47,13 +47,12 @@ namespace BepInEx.Configuration
 
         private void Save()
         {
-            var text = new StringBuilder($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}\n## Plugin GUID: {_owner.GUID}\n");
+            var text = new StringBuilder($"## {_owner.Name} {_owner.Version} ({_owner.GUID})\n");
             foreach (IGrouping<string, ConfigEntryBase> section in _entries.GroupBy(e => e.Section))
             {
                 text.Append($"\n[{section.Key}]\n");
                 foreach (ConfigEntryBase entry in section)
-                    text.Append($"\n## {entry.Description}\n# Setting type: {entry.SettingType.Name}\n" +
-                        $"# Default value: {Write(entry.DefaultValue)}\n{entry.Key} = {Write(entry.BoxedValue)}\n");
+                    text.Append($"\n## {entry.Description}\n# Default: {Write(entry.DefaultValue)}\n{entry.Key} = {Write(entry.BoxedValue)}\n");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             File.WriteAllText(_path, text.ToString());
@@ -89,7 +88,6 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public string Description { get; }
         public abstract object BoxedValue { get; }
-        public abstract Type SettingType { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -99,10 +97,9 @@ namespace BepInEx.Configuration
 
         public T Value { get; set; }
         public override object BoxedValue => Value;
-        public override Type SettingType => typeof(T);
     }
 
-    /// A main key and the modifier keys held with it, written as "LeftShift + I".
+    // A main key and the modifier keys held with it, written as "LeftShift + I".
     public struct KeyboardShortcut
     {
         private readonly KeyCode[] _modifiers;

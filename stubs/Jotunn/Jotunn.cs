@@ -22,7 +22,7 @@ namespace Jotunn.Entities
 {
     public class CustomItem
     {
-        /// A copy of the base prefab under exactly that name, kept out of the world and inactive.
+        // A copy of the base prefab under exactly that name, kept out of the world and inactive.
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
             GameObject basePrefab = Managers.PrefabManager.Instance.GetPrefab(basePrefabName);
@@ -67,7 +67,7 @@ namespace Jotunn.Managers
             }
         }
 
-        /// The added items first, then the game's prefabs.
+        // The added items first, then the game's prefabs.
         public GameObject GetPrefab(string name)
         {
             CustomItem item = ItemManager.Instance.Items.FirstOrDefault(i => i.ItemPrefab.name == name);
@@ -100,7 +100,7 @@ namespace Jotunn.Managers
             return true;
         }
 
-        /// The added items become the game's prefabs, so ZNetScene.GetPrefab finds them.
+        // The added items become the game's prefabs, so ZNetScene.GetPrefab finds them.
         internal static void RegisterItems()
         {
             foreach (CustomItem item in Instance.Items) Game.Prefabs[item.ItemPrefab.name] = item.ItemPrefab;
@@ -114,7 +114,7 @@ namespace Jotunn.Managers
         }
     }
 
-    /// A renderer isn't rebuilt here: the icon is a blank sprite, given where the target has something to draw.
+    // A renderer isn't rebuilt here: the icon is a blank sprite, given where the target has something to draw.
     public class RenderManager
     {
         public static RenderManager Instance { get; } = new RenderManager();
@@ -145,7 +145,7 @@ namespace Jotunn.Utils
 
     public static class AssetUtils
     {
-        /// The assembly's embedded resource whose name ends with the bundle's name; null where there is none.
+        // The assembly's embedded resource whose name ends with the bundle's name; null where there is none.
         public static AssetBundle LoadAssetBundleFromResources(string bundleName, Assembly resourceAssembly)
         {
             string resource = resourceAssembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(bundleName));

@@ -235,14 +235,14 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_all.OfType<T>().ToArray();
     }
 
-    /// Not Unity's API: the engine's loop, which the game stand-in, the example and the tests drive.
+    // Not Unity's API: the engine's loop, which the game stand-in, the example and the tests drive.
     public static class Engine
     {
         internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         internal static readonly List<Object> s_doomed = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
-        /// One frame: time moves on, Update, LateUpdate, then the deferred destroys.
+        // One frame: time moves on, Update, LateUpdate, then the deferred destroys.
         public static void Frame(float deltaTime = 0.02f)
         {
             Time.deltaTime = deltaTime;
@@ -254,7 +254,7 @@ namespace UnityEngine
             foreach (Object o in doomed) DestroyNow(o);
         }
 
-        /// Everything goes, without a message, as when the program ends.
+        // Everything goes, without a message, as when the program ends.
         public static void Reset()
         {
             foreach (Object o in Object.s_all) o._destroyed = true;

@@ -32,7 +32,7 @@ namespace UnityEngine
         LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt, Mouse0, Mouse1, Mouse2
     }
 
-    /// No graphics device is SystemInfo's answer on a dedicated server; the game stand-in sets it.
+    // No graphics device is SystemInfo's answer on a dedicated server; the game stand-in sets it.
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Direct3D11;
@@ -220,8 +220,8 @@ namespace UnityEngine
 
     public sealed class ParticleSystemRenderer : Renderer { }
 
-    /// A real bundle is made by the Unity editor. This reads the placeholder form: '#' lines are comments, and each
-    /// "Shader <name>" line is a shader the bundle holds.
+    // A real bundle is made by the Unity editor. This reads the placeholder form: '#' lines are comments, and each
+    // "Shader <name>" line is a shader the bundle holds.
     public sealed class AssetBundle : Object
     {
         private readonly List<Object> _assets = new List<Object>();

@@ -51,7 +51,7 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    /// Hits the nearest other character within reach.
+    // Hits the nearest other character within reach.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (IsDead()) return false;
@@ -128,7 +128,7 @@ public class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    /// A copy of the effect is added; one already there has its time reset when asked.
+    // A copy of the effect is added; one already there has its time reset when asked.
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         StatusEffect had = m_statusEffects.FirstOrDefault(e => e.NameHash() == statusEffect.NameHash());
@@ -171,7 +171,7 @@ public class BaseAI : MonoBehaviour
     public static bool CanHearTarget(Transform me, float hearRange, Character target)
         => Vector3.Distance(me.position, target.transform.position) <= hearRange;
 
-    /// The nearest living player it can see or hear.
+    // The nearest living player it can see or hear.
     protected Character FindEnemy()
     {
         Character enemy = null;
@@ -215,7 +215,7 @@ public class MonsterAI : BaseAI
         m_attacker = hit.GetAttacker();
     }
 
-    /// Wakes for a living player close by, unless that player is a ghost.
+    // Wakes for a living player close by, unless that player is a ghost.
     private void UpdateSleep(float dt)
     {
         foreach (Character character in Character.GetAllCharacters())
@@ -227,7 +227,7 @@ public class MonsterAI : BaseAI
             }
     }
 
-    /// Turns on its attacker when hurt, and looks for an enemy when it has none.
+    // Turns on its attacker when hurt, and looks for an enemy when it has none.
     private bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         if (m_attacker) m_targetCreature = m_attacker;

@@ -12,11 +12,11 @@ using UnityEngine.Rendering;
 
 public static class Game
 {
-    /// The game's prefabs by name; the registered items join them once a world is entered.
+    // The game's prefabs by name; the registered items join them once a world is entered.
     public static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
     public static Terminal Console { get; private set; }
 
-    /// A new start of the game, as a new process: what an earlier start left, patches included, is gone.
+    // A new start of the game, as a new process: what an earlier start left, patches included, is gone.
     public static void Start(string pluginPath, string folder, bool server = false)
     {
         new Harmony("game").UnpatchAll();
@@ -42,7 +42,7 @@ public static class Game
         SpawnPlayer();
     }
 
-    /// A new character in place of the old one.
+    // A new character in place of the old one.
     public static Player SpawnPlayer()
     {
         if (Player.m_localPlayer) Object.DestroyImmediate(Player.m_localPlayer.gameObject);
@@ -50,7 +50,7 @@ public static class Game
         return Player.m_localPlayer;
     }
 
-    /// A creature that far in front of the player, facing him.
+    // A creature that far in front of the player, facing him.
     public static MonsterAI Spawn(string prefab, float metres, bool asleep)
     {
         Transform player = Player.m_localPlayer.transform;

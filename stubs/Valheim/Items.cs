@@ -48,7 +48,7 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_width = 8, m_height = 4;
 
-    /// False when the inventory is full.
+    // False when the inventory is full.
     public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab.GetComponent<ItemDrop>();
@@ -80,7 +80,7 @@ public class VisEquipment : MonoBehaviour
         if (m_bodyModel && index >= 0 && index < m_models.Length) m_bodyModel.sharedMesh = m_models[index];
     }
 
-    /// Each attach_<bone> child of the item's prefab is copied, switched on and set at that bone.
+    // Each attach_<bone> child of the item's prefab is copied, switched on and set at that bone.
     public void SetUtilityItem(GameObject prefab)
     {
         foreach (GameObject old in m_utilityItemInstances) Destroy(old);

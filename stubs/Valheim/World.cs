@@ -46,7 +46,7 @@ public static class StringExtensionMethods
 
 public static class ZInput
 {
-    /// The keys held down this frame; the example and the tests hold them.
+    // The keys held down this frame; the example and the tests hold them.
     public static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
     public static bool GetKey(KeyCode key, bool logWarning = true) => Held.Contains(key);
 }
@@ -124,7 +124,7 @@ public class Terminal : MonoBehaviour
 
     public void AddString(string text) => Console.WriteLine("[Console] " + text);
 
-    /// A line typed into the console.
+    // A line typed into the console.
     public void TryRunCommand(string text)
     {
         string[] args = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
