@@ -91,16 +91,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         public readonly ConsoleEvent Action;
-        public readonly ConsoleOptionsFetcher OptionsFetcher;
 
+        // Registered by its name; the description and options would serve the game's help and completion.
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher optionsFetcher = null)
         {
-            Command = command;
-            Description = description;
             Action = action;
-            OptionsFetcher = optionsFetcher;
             s_commands[command.ToLowerInvariant()] = this;
         }
     }
