@@ -45,8 +45,7 @@ namespace UnityEngine
 
         private static Object Copy(Object original, Transform parent, Action<Transform> place)
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source is null)
+            if (original is not GameObject source)
             {
                 Object clone = (Object)original.MemberwiseClone();
                 s_all.Add(clone);
@@ -251,7 +250,8 @@ namespace UnityEngine
             Send("LateUpdate");
             Object[] doomed = s_doomed.ToArray();
             s_doomed.Clear();
-            foreach (Object o in doomed) DestroyNow(o);
+            foreach (Object o in doomed)
+                if (o) Kill(o);
         }
 
         // Everything goes, without a message, as when the program ends.
@@ -264,8 +264,6 @@ namespace UnityEngine
             Time.time = 0f;
             Time.deltaTime = 0f;
         }
-
-        private static void DestroyNow(Object o) { if (o) Kill(o); }
 
         private static void Send(string message)
         {
