@@ -105,8 +105,9 @@ public static class Actions
                 $"{(ai.m_sleeping ? "asleep" : "awake")}, target {(ai.GetTargetCreature() is Player p ? p.GetPlayerName() : "none")}");
         foreach (ItemDrop drop in Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.gameObject.activeInHierarchy))
         {
-            Bounds size = drop.GetComponentsInChildren<MeshRenderer>()[0].bounds;
-            foreach (MeshRenderer renderer in drop.GetComponentsInChildren<MeshRenderer>()) size.Encapsulate(renderer.bounds);
+            MeshRenderer[] parts = drop.GetComponentsInChildren<MeshRenderer>();
+            Bounds size = parts[0].bounds;
+            foreach (MeshRenderer part in parts.Skip(1)) size.Encapsulate(part.bounds);
             Console.WriteLine($"On the ground: {drop.m_itemData.m_shared.m_name}, {Mathf.Max(size.size.x, size.size.y, size.size.z):0.000} m across");
         }
         foreach (TimedDestruction effect in Resources.FindObjectsOfTypeAll<TimedDestruction>().Where(e => e.gameObject.activeInHierarchy))

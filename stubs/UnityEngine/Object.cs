@@ -57,7 +57,8 @@ namespace UnityEngine
             // Fields are copied once the whole tree exists, so references into it point at the copies.
             foreach ((Component from, Component to) in pairs) CopyFields(from, to, typeof(Component), map);
             copy.name = source.name + "(Clone)";
-            copy.transform.SetParent(parent, false);
+            // Placed before it wakes, so Awake sees where it is.
+            copy.transform.Link(parent);
             place?.Invoke(copy.transform);
             Engine.Wake(copy);
             return map[original];
@@ -81,9 +82,7 @@ namespace UnityEngine
             }
             foreach (Transform child in from._children)
             {
-                Transform childCopy = CopyTree(child.gameObject, map, pairs).transform;
-                childCopy._parent = to;
-                to._children.Add(childCopy);
+                CopyTree(child.gameObject, map, pairs).transform.Link(to);
             }
             return copy;
         }
@@ -299,8 +298,7 @@ namespace UnityEngine
                 foreach (Transform child in go.transform._children.ToArray()) Kill(child.gameObject);
                 foreach (Component component in go._components.ToArray())
                     if (component is not Transform) Kill(component);
-                go.transform._parent?._children.Remove(go.transform);
-                go.transform._parent = null;
+                go.transform.Link(null);
                 go.transform._destroyed = true;
                 Object.s_all.Remove(go.transform);
             }

@@ -30,9 +30,7 @@ namespace UnityEngine
         {
             Vector3 position = this.position, scale = lossyScale;
             Quaternion rotation = this.rotation;
-            _parent?._children.Remove(this);
-            _parent = parent;
-            parent?._children.Add(this);
+            Link(parent);
             if (worldPositionStays)
             {
                 this.position = position;
@@ -40,6 +38,14 @@ namespace UnityEngine
                 localScale = parent is null ? scale : Vector3.Divide(scale, parent.lossyScale);
             }
             Engine.Wake(gameObject);
+        }
+
+        // Moves it in the hierarchy without waking anything.
+        internal void Link(Transform parent)
+        {
+            _parent?._children.Remove(this);
+            _parent = parent;
+            parent?._children.Add(this);
         }
 
         public Vector3 position
