@@ -10,20 +10,20 @@ namespace Auras
     /// </summary>
     internal static class AuraTextures
     {
-        private static Texture2D _glow, _star, _petal, _smoke, _circle;
+        private static Texture2D s_glow, s_star, s_petal, s_smoke, s_circle;
 
         /// <summary>
         /// Built on first use and kept. Unity's bool test counts a destroyed texture as missing, so
         /// a texture destroyed since is built again.
         /// </summary>
-        public static Texture2D Glow   => _glow   ? _glow   : _glow   = Make("aura_glow",   128, 128, (x, y) =>
+        public static Texture2D Glow   => s_glow   ? s_glow   : s_glow   = Make("aura_glow",   128, 128, (x, y) =>
         {
             float r = Mathf.Sqrt(x * x + y * y);
             // Gaussian falloff: about 0.32 at r = 0.5 and 0.03 at r = 0.88, before the rim fade.
             return Mathf.Exp(-r * r * 4.5f) * Edge(r);
         });
 
-        public static Texture2D Star   => _star   ? _star   : _star   = Make("aura_star",   64,  64,  (x, y) =>
+        public static Texture2D Star   => s_star   ? s_star   : s_star   = Make("aura_star",   64,  64,  (x, y) =>
         {
             float r    = Mathf.Sqrt(x * x + y * y);
             float core = Mathf.Exp(-r * r * 60f);                          // a bright middle
@@ -34,7 +34,7 @@ namespace Auras
             return Mathf.Clamp01(core + rays + halo) * Edge(r);
         });
 
-        public static Texture2D Petal  => _petal  ? _petal  : _petal  = Make("aura_petal",  32,  32,  (x, y) =>
+        public static Texture2D Petal  => s_petal  ? s_petal  : s_petal  = Make("aura_petal",  32,  32,  (x, y) =>
         {
             // y runs -0.9..0.9, so the last 0.1 at either end stays clear.
             float t = (y + 0.9f) / 1.8f;                                   // 0 at the stalk, 1 at the tip
@@ -48,7 +48,7 @@ namespace Auras
             return edge * side;
         });
 
-        public static Texture2D Smoke  => _smoke  ? _smoke  : _smoke  = Make("aura_smoke",  128, 128, (x, y) =>
+        public static Texture2D Smoke  => s_smoke  ? s_smoke  : s_smoke  = Make("aura_smoke",  128, 128, (x, y) =>
         {
             float r = Mathf.Sqrt(x * x + y * y);
             float n = 0.50f * Noise(x * 2.2f + 7.3f, y * 2.2f + 1.9f)
@@ -60,7 +60,7 @@ namespace Auras
             return a * a * Edge(r);                                        // squared: wisps melt instead of edging
         });
 
-        public static Texture2D Circle => _circle ? _circle : _circle = Make("aura_circle", 128, 128, (x, y) =>
+        public static Texture2D Circle => s_circle ? s_circle : s_circle = Make("aura_circle", 128, 128, (x, y) =>
         {
             float r = Mathf.Sqrt(x * x + y * y);
             // A sharp ring at r = 0.88 with a faint wider glow around it. The rim fade has barely

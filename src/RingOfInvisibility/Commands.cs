@@ -12,14 +12,14 @@ namespace RingOfInvisibility
     internal static class Commands
     {
         private const string Name = "invisibility";
-        private static bool _added;
+        private static bool s_added;
 
         /// <summary>Adds the debug commands, once.</summary>
         public static void Add()
         {
             // Later calls do nothing, so the command is never registered twice.
-            if (_added) return;
-            _added = true;
+            if (s_added) return;
+            s_added = true;
 
             // If registration fails, only a warning is logged, and start-up carries on without the
             // command.

@@ -27,7 +27,7 @@ namespace RingOfInvisibility
             /// <summary>
             /// Logged once only; Tick is still tried on every update after a failure.
             /// </summary>
-            private static bool _failed;
+            private static bool s_failed;
 
             private static void Prefix(Player __instance)
             {
@@ -36,8 +36,8 @@ namespace RingOfInvisibility
                 try { Wearing.Tick(__instance); }
                 catch (Exception ex)
                 {
-                    if (!_failed) Log.LogError("Ring of Invisibility failed in its update: " + ex);
-                    _failed = true;
+                    if (!s_failed) Log.LogError("Ring of Invisibility failed in its update: " + ex);
+                    s_failed = true;
                 }
             }
         }
