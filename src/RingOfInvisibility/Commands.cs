@@ -74,15 +74,14 @@ namespace RingOfInvisibility
             }
 
             // AddItem returns false when the inventory has no room.
-            string kit = player.GetInventory().AddItem(prefab, 1) ? "Given: Ring of Invisibility" : "No room in your inventory.";
-            terminal.AddString(kit);
+            terminal.AddString(player.GetInventory().AddItem(prefab, 1) ? "Given: Ring of Invisibility" : "No room in your inventory.");
         }
 
         private static string Status(Player player)
         {
             bool carried = false;
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
-                if (item.m_dropPrefab != null && item.m_dropPrefab.name == "SkaRingOfInvisibility")
+                if (item.m_dropPrefab != null && item.m_dropPrefab.name == RingItem.ItemId)
                     carried = true;
 
             // The checks run in order, so the first missing step is the one reported.
