@@ -40,11 +40,11 @@ namespace RingOfInvisibility
             }
             // Read once at load, so a later change to the setting does not reach the material. A
             // setting of 2 gives _Strength 0.06 and _EdgeStrength 0.1.
-            float was = Settings.HazeStrength.Value;
+            float hazeStrength = Settings.HazeStrength.Value;
             Material = new Material(shader) { name = "RoI_Haze" };
-            Material.SetFloat("_Strength",     Strength     * was);
-            Material.SetFloat("_EdgeStrength", EdgeStrength * was);
-            InvisibilityPlugin.Log.LogInfo("Invisible players are drawn as a heat haze (" + ShaderName + " on " + SystemInfo.graphicsDeviceType + ", strength " + was.ToString("0.##") + ").");
+            Material.SetFloat("_Strength",     Strength     * hazeStrength);
+            Material.SetFloat("_EdgeStrength", EdgeStrength * hazeStrength);
+            InvisibilityPlugin.Log.LogInfo("Invisible players are drawn as a heat haze (" + ShaderName + " on " + SystemInfo.graphicsDeviceType + ", strength " + hazeStrength.ToString("0.##") + ").");
         }
     }
 
@@ -140,10 +140,10 @@ namespace RingOfInvisibility
                 }
 
                 // Skinned and plain mesh renderers get a haze copy; every renderer of the visual stops drawing.
-                Renderer flat = (renderer is SkinnedMeshRenderer || renderer is MeshRenderer) ? Copy(renderer, haze) : null;
+                Renderer newCopy = (renderer is SkinnedMeshRenderer || renderer is MeshRenderer) ? Copy(renderer, haze) : null;
                 renderer.forceRenderingOff = true;
-                _hidden[renderer] = flat;
-                if (flat != null) { _copies.Add(flat); added = true; }
+                _hidden[renderer] = newCopy;
+                if (newCopy != null) { _copies.Add(newCopy); added = true; }
             }
 
             // Only lights lit now are recorded, so Uncover relights just these. Lights already off
