@@ -202,16 +202,15 @@ namespace RingOfInvisibility
             metal.SetFloat("_Metallic", 1f);
             metal.SetFloat("_Glossiness", 0.75f);
 
-            Color stone = Stone;
             Material gem = new Material(standard)
             {
                 name = "RoI_stone",
-                color = new Color(stone.r * 0.6f, stone.g * 0.6f, stone.b * 0.6f, 1f)
+                color = new Color(Stone.r * 0.6f, Stone.g * 0.6f, Stone.b * 0.6f, 1f)
             };
             gem.SetFloat("_Metallic", 0f);
             gem.SetFloat("_Glossiness", 0.9f);
             gem.EnableKeyword("_EMISSION");
-            gem.SetColor("_EmissionColor", new Color(stone.r * 0.55f, stone.g * 0.55f, stone.b * 0.55f, 1f));
+            gem.SetColor("_EmissionColor", new Color(Stone.r * 0.55f, Stone.g * 0.55f, Stone.b * 0.55f, 1f));
 
             return new Auras.RingModel.Materials { Metal = metal, Stone = gem };
         }
